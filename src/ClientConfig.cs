@@ -22,7 +22,7 @@ using System.Threading;
 using CommonMark;
 using System.Reflection.Emit;
 using Microsoft.Win32;
-using SendGridMail;
+using DataFormat = RestSharp.DataFormat;
 
 namespace Titanium_Blizzard
 {
@@ -557,7 +557,7 @@ namespace Titanium_Blizzard
             else
             {
                 // get the first printer
-                TableQuery<Printer> firstRow = db.Table<Printer>().Select(s => s);
+                TableQuery<Printer> firstRow = db.Table<Printer>();
                 Printer firstPrinter = firstRow.FirstOrDefault();
                 if (firstPrinter != null)
                 {

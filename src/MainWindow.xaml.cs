@@ -128,7 +128,7 @@ namespace Titanium_Blizzard
             try
             {
                 myClientConfig.LogIt("Trying to start scheduler.", "info");
-                scheduler = StdSchedulerFactory.GetDefaultScheduler();
+                scheduler = StdSchedulerFactory.GetDefaultScheduler().Result;
                 // and start it off
                 scheduler.Start();
                 // define the job and tie it to our AutoPrint class

@@ -71,11 +71,11 @@ namespace Titanium_Blizzard
                 email.From = new MailAddress("admin@company.example", "Titanium Blizzard");
                 if (notPrintedDeliverables.Count > 0) // partial failure
                 {
-                    email.Subject = "Print Job Partially Complete For: " + myClientConfig.GetSettingValue("DalriRiaURL");
+                    email.Subject = "Print Job Partially Complete For: " + myClientConfig.GetSettingValue("BriteCoreURL");
                 }
                 else
                 {
-                    email.Subject = "Print Job Complete For: " + myClientConfig.GetSettingValue("DalriRiaURL");
+                    email.Subject = "Print Job Complete For: " + myClientConfig.GetSettingValue("BriteCoreURL");
                 }
                 string friendlyOSName = myClientConfig.GetOSFriendlyName();
                 string publicIP = myClientConfig.GetPublicIP();
@@ -162,7 +162,7 @@ namespace Titanium_Blizzard
                 var email = new SendGridMessage();
                 email.AddTo("devops@company.example");
                 email.From = new MailAddress("devops@company.example", "Titanium Blizzard");
-                email.Subject = string.Format("{0} File For: {1}", fileType, myClientConfig.GetSettingValue("DalriRiaURL"));
+                email.Subject = string.Format("{0} File For: {1}", fileType, myClientConfig.GetSettingValue("BriteCoreURL"));
                 string friendlyOSName = myClientConfig.GetOSFriendlyName();
                 string publicIP = myClientConfig.GetPublicIP();
                 email.Html = string.Format("<h4>Friendly OS Name</strong>: {0}</h4>", friendlyOSName);

@@ -1,4 +1,5 @@
 using System.Threading;
+using System.Threading.Tasks;
 using Quartz;
 using System;
 
@@ -7,7 +8,7 @@ namespace Titanium_Blizzard
     [DisallowConcurrentExecution]
     public class AutoPrint : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             ClientConfig clientConfig = new ClientConfig();
             clientConfig.LogIt("Autoprint called.", "info");
@@ -56,6 +57,7 @@ namespace Titanium_Blizzard
                 clientConfig.LogIt("AutoPrint is false.", "info");
 
             setter.unlock();
+            return Task.CompletedTask;
         }
     }
 }

@@ -1,11 +1,12 @@
 using Quartz;
+using System.Threading.Tasks;
 
 namespace Titanium_Blizzard
 {
     [DisallowConcurrentExecution]
     public class CleanUp : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             ClientConfig clientConfig = new ClientConfig();
             clientConfig.LogIt("Cleanup called.", "info");
@@ -14,6 +15,7 @@ namespace Titanium_Blizzard
             clientConfig.CleanupFiles();
             clientConfig.LogIt("Cleanup finished.", "info");
             setter.unlock();
+            return Task.CompletedTask;
         }
     }
 }

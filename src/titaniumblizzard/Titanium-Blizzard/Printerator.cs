@@ -10,7 +10,8 @@ using Newtonsoft.Json;
 using NLog;
 using PdfPrintingNet;
 using RestSharp;
-using DataDog;
+using static Titanium_Blizzard.DataDog;
+using DataFormat = RestSharp.DataFormat;
 using RestSharp.Extensions;
 
 namespace Titanium_Blizzard
@@ -1011,7 +1012,7 @@ namespace Titanium_Blizzard
             if (message == "INVALID_PDF")
             {
                 string summary = String.Format("Titanium Blizzard failed to download a valid PDF for {0} ({1}) in policy {2}.", deliverable.Name, deliverable.BriteCoreId, deliverable.PolicyNumber);
-                mySendGrid.SendDataDogEventEmail("Print File Failure: Invalid or Missing PDF",summary, eventPriority:EventPriority.normal, eventType: EventType.error);
+                mySendGrid.SendDataDogEventEmail("Print File Failure: Invalid or Missing PDF",summary, priority:EventPriority.normal, type: EventType.error);
             }
 
 				    return false;
