@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using SQLite;
 using Xunit;
 
@@ -25,7 +26,7 @@ namespace Titanium_Blizzard.Tests
         }
 
         [Fact]
-        public void CleanUpJobDeletesOldLogPdfAndTempFilesAndKeepsNewOnes()
+        public async Task CleanUpJobDeletesOldLogPdfAndTempFilesAndKeepsNewOnes()
         {
             string logFolder = Path.GetDirectoryName(config.GetLogFileName("f"));
             Assert.Equal(Path.Combine(appData, "Titanium Blizzard"), logFolder);
@@ -36,7 +37,7 @@ namespace Titanium_Blizzard.Tests
             string oldTemp = OldFile(config.GetTempDirectoryPath(), Guid.NewGuid().ToString(), 2);
             string newTemp = OldFile(config.GetTempDirectoryPath(), Guid.NewGuid().ToString(), 0);
 
-            new CleanUp().Execute(null).Wait();
+            await new CleanUp().Execute(null);
 
             Assert.False(File.Exists(oldLog));
             Assert.False(File.Exists(oldPdf));
@@ -70,7 +71,7 @@ namespace Titanium_Blizzard.Tests
         [InlineData("AutoPrint false")]
         [InlineData("no printer")]
         [InlineData("no enabled tray")]
-        public void AutoPrintJobStartsNoPrintJobWithoutWhatItNeeds(string missing)
+        public async Task AutoPrintJobStartsNoPrintJobWithoutWhatItNeeds(string missing)
         {
             if (missing == "AutoPrint false")
             {
@@ -82,7 +83,7 @@ namespace Titanium_Blizzard.Tests
                 config.SaveTray("Cassette", printer.Id, missing != "no enabled tray");
             }
 
-            new AutoPrint().Execute(null).Wait();
+            await new AutoPrint().Execute(null);
 
             Assert.Null(config.GetLastPrintJob());
         }

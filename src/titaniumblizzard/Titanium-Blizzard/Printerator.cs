@@ -373,6 +373,7 @@ namespace Titanium_Blizzard
             {
                 printer = myClientConfig.GetPrimaryPrinter();
             }
+            printerDeliverableTypeSortList = myClientConfig.GetPrinterDeliverableTypeSort(printer);
 
             bool reprint = Convert.ToBoolean(myClientConfig.GetSettingValue("RePrint"));
 
@@ -383,7 +384,7 @@ namespace Titanium_Blizzard
             }
 
             result.filesToBePrinted = new List<Deliverable>();
-            result.processingFinished = false;
+            result.processingFinished = processingFinished = false;
             result.success = false;
             result.message = "";
             deliverables = result.filesToBePrinted;
@@ -414,7 +415,7 @@ namespace Titanium_Blizzard
                 return result;
             }
 
-            result.processingFinished = true;
+            result.processingFinished = processingFinished = true;
 
             if (toBePrinted.files.Count == 0)
             {
