@@ -1,5 +1,3 @@
-using System.Drawing.Printing;
-using System.IO;
 using System.Linq;
 using Xunit;
 
