@@ -130,6 +130,11 @@ namespace Titanium_Blizzard
 
         private void configureTrays_Click(object sender, RoutedEventArgs e)
         {
+            if (printerList.SelectedIndex == -1)
+            {
+                MessageBox.Show("Please select a printer to configure its trays.");
+                return;
+            }
             string printerName = printerList.Items[printerList.SelectedIndex].ToString();
             var newPrinter = savePrinter();
             var sortingRoutingWindow = new Titanium_Blizzard.Sorting_Routing.SortingRouting(newPrinter);

@@ -44,6 +44,7 @@ namespace Titanium_Blizzard
             db.CreateTable<Deliverable>();
             db.CreateTable<PrintJob>();
             db.CreateTable<LocalFile>();
+            db.Close();
 
             //System Doc Types
             this.SaveDeliverableType("Declaration", 0, true);
@@ -291,9 +292,12 @@ namespace Titanium_Blizzard
                 if (SubKeyvalue == nameToSearch)
                 {
                     returnValue = (string)skey.GetValue("DisplayVersion");
+                    skey.Close();
                     break;
                 }
+                skey.Close();
             }
+            rkSubKey.Close();
             return returnValue;
         }
 
@@ -535,7 +539,7 @@ namespace Titanium_Blizzard
                     };
                     conn.Insert(d);
                     Deliverable added = conn.Find<Deliverable>(id);
-                    if (d != null)
+                    if (added != null)
                     {
                         this.LogIt($"Deliverable '{name}' successfully added to db.", "info");
                     }
@@ -672,6 +676,7 @@ namespace Titanium_Blizzard
             LocalFile doesExist = this.GetLocalFileByName(name);
             if(doesExist != null)
             {
+                db.Close();
                 return null;
             }
             else
@@ -706,10 +711,11 @@ namespace Titanium_Blizzard
             }
         }
 
-        public TrayDeliverableType GetDeliverableTypeTray(DeliverableType deliverableType)
+        public TrayDeliverableType GetDeliverableTypeTray(DeliverableType deliverableType, Printer printer)
         {
             SQLiteConnection db = new SQLiteConnection(this.configFile);
-            TableQuery<TrayDeliverableType> results = db.Table<TrayDeliverableType>().Where(s => s.DeliverableTypeId.Equals(deliverableType.Id)).Where(s => s.Enabled.Equals(true));
+            string sql = "SELECT * FROM TrayDeliverableType WHERE DeliverableTypeId = ? AND Enabled = 1 AND TrayId IN (SELECT Id FROM Tray WHERE PrinterId = ?)";
+            List<TrayDeliverableType> results = db.Query<TrayDeliverableType>(sql, deliverableType.Id.ToString(), printer.Id.ToString());
             if (results.Count() == 1)
             {
                 TrayDeliverableType returnTray = results.First();
@@ -870,7 +876,7 @@ namespace Titanium_Blizzard
             SQLiteConnection db = new SQLiteConnection(this.configFile);
             List<Setting> returnList = new List<Setting>();
             List<Setting> results = new List<Setting>();
-            string sql = "SELECT * FROM Setting WHERE Key NOT IN ('BriteCoreAPIKey', 'DeadManSnitchPassword', 'SendGridUser', 'SendGridPassword')";
+            string sql = "SELECT * FROM Setting WHERE Key NOT IN ('BriteCoreAPIKey', 'DeadManSnitchPassword', 'SendGridUser', 'SendGridPassword', 'SendGridApiKey')";
             this.LogIt(sql, "info");
             results = db.Query<Setting>(sql);
             foreach (var setting in results)
@@ -887,7 +893,8 @@ namespace Titanium_Blizzard
             DeliverableType deliverableType;
             string sql = "SELECT * FROM DeliverableType WHERE Name = ?";
             this.LogIt(sql, "info");
-            deliverableType = db.Query<DeliverableType>(sql, deliverableTypeName).First();
+            deliverableType = db.Query<DeliverableType>(sql, deliverableTypeName).FirstOrDefault();
+            db.Close();
             return deliverableType;
         }
 

@@ -61,7 +61,7 @@ namespace Titanium_Blizzard
             Directory.CreateDirectory(tempPath);
             MyNotifyIcon = new System.Windows.Forms.NotifyIcon
             {
-                Icon = new System.Drawing.Icon(Path.Combine(System.Environment.CurrentDirectory, "weather_snow.ico")),
+                Icon = new System.Drawing.Icon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "weather_snow.ico")),
                 Visible = true
             };
             
@@ -128,9 +128,9 @@ namespace Titanium_Blizzard
             try
             {
                 myClientConfig.LogIt("Trying to start scheduler.", "info");
-                scheduler = StdSchedulerFactory.GetDefaultScheduler().Result;
+                scheduler = StdSchedulerFactory.GetDefaultScheduler().GetAwaiter().GetResult();
                 // and start it off
-                scheduler.Start();
+                scheduler.Start().GetAwaiter().GetResult();
                 // define the job and tie it to our AutoPrint class
                 IJobDetail job = JobBuilder.Create<AutoPrint>()
                    .WithIdentity("autoPrint", "group1")
@@ -156,8 +156,8 @@ namespace Titanium_Blizzard
                        .RepeatForever())
                    .Build();
                 // Tell quartz to schedule the jobs using their triggers
-                scheduler.ScheduleJob(job, trigger);
-                scheduler.ScheduleJob(job2, trigger2);
+                scheduler.ScheduleJob(job, trigger).GetAwaiter().GetResult();
+                scheduler.ScheduleJob(job2, trigger2).GetAwaiter().GetResult();
             }
             catch (SchedulerException se)
             {
@@ -329,15 +329,14 @@ namespace Titanium_Blizzard
                     int currentFile = 0;
                     for (int i = 0; i < myPrinterator.deliverables.Count; i++)
                     {
-                        currentFile++;
-
                         if (myPrinterator.deliverables[i].ToPrint)
                         {
+                            currentFile++;
                             String realFileName = myPrinterator.GetDeliverableFileName(myPrinterator.deliverables[i]);
                             String localFileName = myClientConfig.GetPDFName(myPrinterator.deliverables[i].PolicyNumber, realFileName, myPrinterator.deliverables[i].BriteCoreId.ToString());
                             Dispatcher.Invoke(new Action(() => FilesToBePrinted.Items.Refresh()));
                             Dispatcher.Invoke(() => PrintProgressLabel.Content = "Saving " + localFileName);
-                            Dispatcher.Invoke(() => PrintProgressBar.Value = currentFile);
+                            Dispatcher.Invoke(() => PrintProgressBar.Value = 15 + currentFile);
                             try
                             {
                                 myPrinterator.SaveDeliverable(i);
@@ -359,9 +358,9 @@ namespace Titanium_Blizzard
                     foreach (Deliverable currentDeliverable in myPrinterator.deliverables)
                     {
                         bool successBool = false;
-                        currentFile2++;
                         if (currentDeliverable.ToPrint)
                         {
+                            currentFile2++;
                             String realFileName = myPrinterator.GetDeliverableFileName(currentDeliverable);
                             String localFileName = myClientConfig.GetPDFName(currentDeliverable.PolicyNumber, realFileName, currentDeliverable.BriteCoreId.ToString());
                             Dispatcher.Invoke(() => PrintProgressBar.Value = currentFile2);
@@ -467,7 +466,11 @@ namespace Titanium_Blizzard
         {
             
             printer = myClientConfig.GetPrimaryPrinter();
-            if (printer != null)
+            if (thread != null && thread.IsAlive)
+            {
+                MessageBox.Show("A print job is still running. Wait for it to finish or cancel it.");
+            }
+            else if (printer != null)
             {
                 String policyNumber = PolicyNumber.Text.ToString();
                 String fromDate = FromDate.SelectedDate.Value.ToString("yyyy-MM-dd");
@@ -520,7 +523,11 @@ namespace Titanium_Blizzard
         {
             
             printer = myClientConfig.GetPrimaryPrinter();
-            if (printer != null)
+            if (thread != null && thread.IsAlive)
+            {
+                MessageBox.Show("A print job is still running. Wait for it to finish or cancel it.");
+            }
+            else if (printer != null)
             {
                 String policyNumber = PolicyNumber.Text.ToString();
                 String fromDate = FromDate.SelectedDate.Value.ToString("yyyy-MM-dd");
@@ -549,6 +556,10 @@ namespace Titanium_Blizzard
             if (FilesToBePrinted.Items.Count == 0)
             {
                 MessageBox.Show("There are no files to be printed. Perhaps you meant to retrieve them instead?");
+            }
+            else if (thread != null && thread.IsAlive)
+            {
+                MessageBox.Show("A print job is still running. Wait for it to finish or cancel it.");
             }
             else
             {

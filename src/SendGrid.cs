@@ -22,7 +22,7 @@ namespace Titanium_Blizzard
         {
             ClientConfig.Credentials credentials = myClientConfig.GetSendGridCredentials(false);
             var transportWeb = new global::SendGrid.Web(credentials.apiKey);
-            transportWeb.DeliverAsync(message);
+            System.Threading.Tasks.Task.Run(() => transportWeb.DeliverAsync(message)).Wait();
             myClientConfig.LogIt("DEBUG: Message has been sent to SendGrid", "info");
             return true;
         }

@@ -21,9 +21,9 @@ namespace Titanium_Blizzard
 
         public void ShowChangeNotes()
         {
-            string currentDirectory = System.IO.Directory.GetCurrentDirectory();
-            string FilePath = string.Format("{0}/result.html",currentDirectory);
-            using (var inputFile = new StreamReader("CHANGELOG.md"))
+            string currentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            string FilePath = Path.Combine(currentDirectory, "result.html");
+            using (var inputFile = new StreamReader(Path.Combine(currentDirectory, "CHANGELOG.md")))
             {
                 using (var outputFile = new StreamWriter(FilePath))
                 {

@@ -2,25 +2,30 @@ namespace Titanium_Blizzard
 {
     public static class JobLocks
     {
-        public static bool isLocked { get; set; }
+        public static volatile bool isLocked;
     }
 
     public class SetLocks
     {
+        private static readonly object settingLock = new object();
+
         public SetLocks()
         {
-            if (JobLocks.isLocked == false)
+            lock (settingLock)
             {
-                JobLocks.isLocked = true;
-            }
-            else
-            {
-                ClientConfig myClientConfig = new ClientConfig();
-                while (JobLocks.isLocked == true)
+                if (JobLocks.isLocked == false)
                 {
-                    System.Threading.Thread.Sleep(1000);
+                    JobLocks.isLocked = true;
                 }
-                JobLocks.isLocked = true;
+                else
+                {
+                    ClientConfig myClientConfig = new ClientConfig();
+                    while (JobLocks.isLocked == true)
+                    {
+                        System.Threading.Thread.Sleep(1000);
+                    }
+                    JobLocks.isLocked = true;
+                }
             }
         }
 

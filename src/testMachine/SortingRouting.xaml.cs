@@ -230,8 +230,8 @@ namespace Titanium_Blizzard.Sorting_Routing
 		{
 			using (var db = new SQLiteConnection (configFile)) {
 				db.Execute ("UPDATE Printer SET UseDocumentTypeRouting = 1 WHERE Id = ?;", printer.Id.ToString ());
-				db.Execute ("DELETE FROM TrayDeliverableType;");
-				db.Execute ("UPDATE Tray SET Enabled = 0;");
+				db.Execute ("DELETE FROM TrayDeliverableType WHERE TrayId IN (SELECT Id FROM Tray WHERE PrinterId = ?);", printer.Id.ToString ());
+				db.Execute ("UPDATE Tray SET Enabled = 0 WHERE PrinterId = ?;", printer.Id.ToString ());
 				foreach (TreeViewItem tvi in tvList) {
 					var trayItem = tvi.DataContext as AdvSchemaItem;
 					db.Execute ("UPDATE Tray SET Enabled = 1 WHERE Id = ?;", trayItem.TrayId.ToString ());
@@ -301,12 +301,12 @@ namespace Titanium_Blizzard.Sorting_Routing
 		private void UpdateSingleTrayConfiguration (String trayId)
 		{
 			using (var db = new SQLiteConnection (configFile)) {
-				db.Execute ("DELETE FROM TrayDeliverableType;");
+				db.Execute ("DELETE FROM TrayDeliverableType WHERE TrayId IN (SELECT Id FROM Tray WHERE PrinterId = ?);", printer.Id.ToString ());
 						
 				foreach (ListViewItem item in sortListView.Items) {
 					db.Execute ("INSERT INTO TrayDeliverableType (Id, TrayId, DeliverableTypeId, Enabled, DateAdded) VALUES (?, ?, ?, ?, ?);", Guid.NewGuid (), trayId, item.Uid, 1, DateTime.Now);
 				}
-				db.Execute ("UPDATE Tray SET Enabled = 0;");
+				db.Execute ("UPDATE Tray SET Enabled = 0 WHERE PrinterId = ?;", printer.Id.ToString ());
 				db.Execute ("UPDATE Tray SET Enabled = 1 WHERE Id = ?;", trayId);
 				db.Execute ("UPDATE Printer SET UseDocumentTypeRouting = 0 WHERE Id = ?;", printer.Id.ToString ());
 			}

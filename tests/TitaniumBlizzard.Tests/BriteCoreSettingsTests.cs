@@ -33,6 +33,7 @@ namespace Titanium_Blizzard.Tests
 
             Assert.Equal("SG.stand-in-sendgrid-key", config.GetSendGridCredentials(true).apiKey);
             Assert.Equal("SG.stand-in-sendgrid-key", config.GetSettingValue("SendGridApiKey"));
+            Assert.DoesNotContain(config.GetSettings(), s => s.Key == "SendGridApiKey");
 
             global::SendGrid.SendGridMessage email = new global::SendGrid.SendGridMessage();
             email.AddTo("printing@company.example");
@@ -40,6 +41,12 @@ namespace Titanium_Blizzard.Tests
             email.Subject = "Print Job Complete";
             email.Text = "Number of Files: 2";
             Assert.True(new SendGrid().Send(email));
+
+            global::SendGrid.SendGridMessage undeliverable = new global::SendGrid.SendGridMessage();
+            undeliverable.AddTo("printing@company.example;office@company.example");
+            undeliverable.From = email.From;
+            undeliverable.Subject = "Print Job Partially Complete";
+            Assert.Throws<System.AggregateException>(() => new SendGrid().Send(undeliverable));
 
             string eml = File.ReadAllText(Directory.GetFiles(Path.Combine(appData, "outbox"), "*.eml").Single());
             Assert.Contains("Subject: Print Job Complete", eml);

@@ -53,6 +53,16 @@ namespace Titanium_Blizzard.Tests
             return deliverable;
         }
 
+        // A tray's document type, as Sorting & Routing saves it.
+        private void RouteTo(Tray tray, string deliverableType)
+        {
+            using (SQLiteConnection db = new SQLiteConnection(config.configFile))
+            {
+                db.Insert(new TrayDeliverableType { Id = Guid.NewGuid(), TrayId = tray.Id,
+                    DeliverableTypeId = config.GetDeliverableTypeByName(deliverableType).Id, Enabled = true, DateAdded = DateTime.Now });
+            }
+        }
+
         private Deliverable StoredDeliverable(Deliverable deliverable)
         {
             using (SQLiteConnection db = new SQLiteConnection(config.configFile))
@@ -100,12 +110,14 @@ namespace Titanium_Blizzard.Tests
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "notice.pdf"), localPdf);
             Deliverable deliverable = AddDeliverable(Guid.NewGuid().ToString(), "10-2026-009", "Local Notice", "Form");
             config.SaveLocalFile(printerator.GetDeliverableFileName(deliverable), localPdf);
+            config.SaveSetting("deleteAppRoamingFilesAfterPrinting", "True");
             int jobsBefore = CupsJobCount();
 
             printerator.SaveDeliverable(0);
             Assert.False(File.Exists(PdfOf(deliverable)));
             Assert.True(printerator.PrintFile(deliverable));
             Assert.Equal(jobsBefore + 1, CupsJobCount());
+            Assert.True(File.Exists(localPdf));
         }
 
         [Fact]
@@ -149,21 +161,28 @@ namespace Titanium_Blizzard.Tests
         [InlineData("policy", "Cassette,Cassette,Manual Feed,Printer Default")]
         [InlineData("document", "Cassette,Manual Feed,Printer Default,Cassette")]
         [InlineData("routing", "Manual Feed,Cassette,Printer Default,Manual Feed")]
+        [InlineData("routing, every tray routed", "Manual Feed,Cassette,Cassette,Manual Feed")]
         [InlineData("one tray", "Cassette,Cassette,Cassette,Cassette")]
         [InlineData("no tray", "Dummy Tray,Dummy Tray,Dummy Tray,Dummy Tray")]
         public void PrintPicksTheTray(string routing, string expectedTrays)
         {
             Printer printer = routing == "one tray" ? SetUpPrinter("Cassette")
                 : routing == "no tray" ? SetUpPrinter()
+                : routing == "routing, every tray routed" ? SetUpPrinter("Cassette", "Manual Feed")
                 : SetUpPrinter("Printer Default", "Cassette", "Manual Feed");
             config.SaveSetting("SkipPrinting", "True");
             using (SQLiteConnection db = new SQLiteConnection(config.configFile))
             {
                 db.Execute("UPDATE Printer SET RoundRobinByPolicy = ?, RoundRobinByDocument = ?, UseDocumentTypeRouting = ? WHERE Id = ?",
-                    routing == "policy", routing == "document", routing == "routing", printer.Id.ToString());
-                db.Insert(new TrayDeliverableType { Id = Guid.NewGuid(), TrayId = config.GetTrayByName("Manual Feed", printer).Id,
-                    DeliverableTypeId = config.GetDeliverableTypeByName("Declaration").Id, Enabled = true, DateAdded = DateTime.Now });
+                    routing == "policy", routing == "document", routing.StartsWith("routing"), printer.Id.ToString());
             }
+            RouteTo(config.GetTrayByName("Manual Feed", printer), "Declaration");
+            if (routing == "routing, every tray routed")
+            {
+                RouteTo(config.GetTrayByName("Cassette", printer), "Form");
+            }
+            // Another printer's routing, which this printer doesn't follow.
+            RouteTo(config.SaveTray("Tray 1", config.SavePrinter("Other", false, false, false, false).Id, true), "Form");
             List<Deliverable> deliverables = new List<Deliverable>
             {
                 AddDeliverable(Declaration, "10-2026-001", "Declaration", "Declaration"),

@@ -136,8 +136,8 @@ namespace Titanium_Blizzard
             {
                 System.IO.File.Copy(fileFromBritecore, localFile, true);
             }
-            deliverable.Downloaded = true;
-            myClientConfig.SaveDeliverable(deliverable.Id, deliverable.Name, deliverable.FileType, true, false);
+            deliverable.Downloaded = skipDownloading || System.IO.File.Exists(localFile);
+            myClientConfig.SaveDeliverable(deliverable.Id, deliverable.Name, deliverable.FileType, deliverable.Downloaded, false);
 
             return formattedFile;
         }
@@ -186,7 +186,7 @@ namespace Titanium_Blizzard
                     myClientConfig.LogIt(String.Format("PRINT FAILURE: {0}", deliverableFileName), "error");
                 }
                 bool deleteFiles = Convert.ToBoolean(myClientConfig.GetSettingValue("deleteAppRoamingFilesAfterPrinting"));
-                if (deleteFiles)
+                if (deleteFiles && localPreExistingFile == null)
                 {
                     myClientConfig.LogIt(String.Format("Deleting {0}", deliverableFileName), "info");
                     System.IO.File.Delete(formattedFile);
@@ -663,7 +663,7 @@ namespace Titanium_Blizzard
                 myClientConfig.LogIt("BriteCore responded: Unauthorized request", "error");
                 return false;
             }
-            else if (!response.ContentType.Contains("application/json"))
+            else if (response.ContentType == null || !response.ContentType.Contains("application/json"))
             {
                 myClientConfig.LogIt("URL: " + url + "/" + request.Resource + " - Response type is not JSON.", "error");
                 MessageBox.Show("Invalid BriteCore URL in your configuration. Please update this and try again.");
@@ -748,7 +748,7 @@ namespace Titanium_Blizzard
             myClientConfig.LogIt(content, "info");
             if (response.ErrorMessage == "Unable to connect to the remote server")
             {
-                myClientConfig.LogIt(response.ErrorMessage, string.Format("{0} unreachable", url));
+                myClientConfig.LogIt(response.ErrorMessage, "error");
                 mySendGrid.SendErrorEmail("PRINTING ERROR: Failed to retrieve deliverables.", string.Format("{0} unreachable", url));
             }
             else if (content.Contains("Unauthorized request") || content.Contains("Traceback (most recent call last)"))
@@ -776,7 +776,7 @@ namespace Titanium_Blizzard
             {
                 myClientConfig.LogIt("Internal Server Error contacting the BriteCore servers", "error");
             }
-            return new Files();
+            return null;
         }
 
         public string GetFile(string fileId)
@@ -900,7 +900,7 @@ namespace Titanium_Blizzard
                     try
                     {
                         trayDeliverableType = myClientConfig.GetDeliverableTypeTray(
-                            myClientConfig.GetDeliverableTypeByName(deliverable.FileType)
+                            myClientConfig.GetDeliverableTypeByName(deliverable.FileType), printer
                         );
                     }
                     catch
@@ -912,7 +912,7 @@ namespace Titanium_Blizzard
                     {
                         tray = FindTrayByID(trayDeliverableType.TrayId); 
                     }
-                    else
+                    else if (blankTraysCount > 0)
                     {
                         if (blankTrayIndex + 1 < blankTraysCount)
                         {
