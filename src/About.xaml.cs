@@ -49,9 +49,9 @@ namespace Titanium_Blizzard
         {
             string BriteCoreURL = myClientConfig.GetSettingValue("BriteCoreURL");
             string BriteCoreAPIKey = myClientConfig.GetSettingValue("BriteCoreAPIKey");
-            Printerator myPrintJob = new Printerator();
+            Printerator myPrinterator = new Printerator();
             myClientConfig.LogIt("Sending BriteCore Print Hawk email","info");
-            if (myPrintJob.SendPrintHawkEmail())
+            if (myPrinterator.SendPrintHawkEmail())
             {
                 MessageBox.Show("Print Hawk sent!");
             }

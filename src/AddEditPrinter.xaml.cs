@@ -66,7 +66,7 @@ namespace Titanium_Blizzard
             }
         }
 
-        private void SetDalriRiaDocumentTypes()
+        private void SetBriteCoreDocumentTypes()
         {
             if (printer != null)
             {

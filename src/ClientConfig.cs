@@ -245,15 +245,15 @@ namespace Titanium_Blizzard
         {
             var body = expr.Body as MemberExpression;
             if (body != null)
-                return GetName2(body);
+                return GetMemberName(body);
 
             var ubody = expr.Body as UnaryExpression;
             if (ubody != null)
-                return GetName2((MemberExpression)ubody.Operand);
+                return GetMemberName((MemberExpression)ubody.Operand);
 
             return "?+?";
         }
-        static string GetName2(MemberExpression member)
+        static string GetMemberName(MemberExpression member)
         {
             var fieldInfo = member.Member as FieldInfo;
             if (fieldInfo != null)
@@ -324,19 +324,19 @@ namespace Titanium_Blizzard
         {
             try
             {
-                string direction = "";
+                string address = "";
                 WebRequest request = WebRequest.Create("http://checkip.dyndns.org/");
                 using (WebResponse response = request.GetResponse())
                 using (StreamReader stream = new StreamReader(response.GetResponseStream()))
                 {
-                    direction = stream.ReadToEnd();
+                    address = stream.ReadToEnd();
                 }
 
                 //Search for the ip in the html
-                int first = direction.IndexOf("Address: ") + 9;
-                int last = direction.LastIndexOf("</body>");
-                direction = direction.Substring(first, last - first);
-                return direction;
+                int first = address.IndexOf("Address: ") + 9;
+                int last = address.LastIndexOf("</body>");
+                address = address.Substring(first, last - first);
+                return address;
             }
             catch
             {
@@ -349,9 +349,9 @@ namespace Titanium_Blizzard
             returnDictionary["HostName"] = Dns.GetHostName();
             IPHostEntry ipHostEntry = Dns.GetHostEntry(returnDictionary["HostName"]);
             int count = 0;
-            foreach (IPAddress test in ipHostEntry.AddressList)
+            foreach (IPAddress ipAddress in ipHostEntry.AddressList)
             {
-                returnDictionary["IP #" + ++count] = test.ToString();
+                returnDictionary["IP #" + ++count] = ipAddress.ToString();
             }
             return returnDictionary;
         }
@@ -598,11 +598,11 @@ namespace Titanium_Blizzard
             List<Tray> traysToReturn = new List<Tray>();
             List<Tray> trays = new List<Tray>();
             trays = this.GetTrays(printer);
-            bool tryHasDocumentType;
+            bool trayHasDocumentType;
             foreach (Tray tray in trays)
             {
-                tryHasDocumentType = this.SpecificDeliverableType(tray);
-                if (tryHasDocumentType == false)
+                trayHasDocumentType = this.SpecificDeliverableType(tray);
+                if (trayHasDocumentType == false)
                 {
                     traysToReturn.Add(tray);
                 }

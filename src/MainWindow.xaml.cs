@@ -132,15 +132,15 @@ namespace Titanium_Blizzard
                 // and start it off
                 scheduler.Start().GetAwaiter().GetResult();
                 // define the job and tie it to our AutoPrint class
-                IJobDetail job = JobBuilder.Create<AutoPrint>()
+                IJobDetail autoPrintJob = JobBuilder.Create<AutoPrint>()
                    .WithIdentity("autoPrint", "group1")
                     .Build();
                 // define the job and tie it to our CleanUp class
-                IJobDetail job2 = JobBuilder.Create<CleanUp>()
+                IJobDetail cleanUpJob = JobBuilder.Create<CleanUp>()
                     .WithIdentity("cleanUp", "group2")
                  .Build();
                 // Trigger the job to run now, and then every 5 minutes
-                ITrigger trigger = TriggerBuilder.Create()
+                ITrigger fiveMinTrigger = TriggerBuilder.Create()
                    .WithIdentity("fiveMinTrigger", "group1")
                    .StartNow()
                    .WithSimpleSchedule(x => x
@@ -148,7 +148,7 @@ namespace Titanium_Blizzard
                        .RepeatForever())
                    .Build();
                 // Trigger the job to run now, and then every 6 hours
-                ITrigger trigger2 = TriggerBuilder.Create()
+                ITrigger sixHourTrigger = TriggerBuilder.Create()
                    .WithIdentity("sixHourTrigger", "group2")
                    .StartNow()
                    .WithSimpleSchedule(x => x
@@ -156,8 +156,8 @@ namespace Titanium_Blizzard
                        .RepeatForever())
                    .Build();
                 // Tell quartz to schedule the jobs using their triggers
-                scheduler.ScheduleJob(job, trigger).GetAwaiter().GetResult();
-                scheduler.ScheduleJob(job2, trigger2).GetAwaiter().GetResult();
+                scheduler.ScheduleJob(autoPrintJob, fiveMinTrigger).GetAwaiter().GetResult();
+                scheduler.ScheduleJob(cleanUpJob, sixHourTrigger).GetAwaiter().GetResult();
             }
             catch (SchedulerException se)
             {
@@ -354,16 +354,16 @@ namespace Titanium_Blizzard
                     Dispatcher.Invoke(() => PrintProgressBar.Value = 0);
                     Dispatcher.Invoke(() => PrintProgressLabel.Content = "Printing documents.");
                     bool printSuccess = true;
-                    int currentFile2 = 0;
+                    int currentPrintFile = 0;
                     foreach (Deliverable currentDeliverable in myPrinterator.deliverables)
                     {
                         bool successBool = false;
                         if (currentDeliverable.ToPrint)
                         {
-                            currentFile2++;
+                            currentPrintFile++;
                             String realFileName = myPrinterator.GetDeliverableFileName(currentDeliverable);
                             String localFileName = myClientConfig.GetPDFName(currentDeliverable.PolicyNumber, realFileName, currentDeliverable.BriteCoreId.ToString());
-                            Dispatcher.Invoke(() => PrintProgressBar.Value = currentFile2);
+                            Dispatcher.Invoke(() => PrintProgressBar.Value = currentPrintFile);
                             Dispatcher.Invoke(() => PrintProgressLabel.Content = "Printing " + localFileName);
                             try
                             {

@@ -161,15 +161,15 @@ namespace Titanium_Blizzard.Sorting_Routing
 				}
 			}
 			
-			foreach (var ti in AdvSchemaItems) {
+			foreach (var trayItem in AdvSchemaItems) {
 				var tvi = new TreeViewItem ();
-				tvi.Header = ti.Name;
-				tvi.DataContext = ti;
-				foreach (var tdt in ti.Children) {
-					var tvi2 = new TreeViewItem ();
-					tvi2.Header = tdt.Name;
-					tvi2.DataContext = tdt;
-					tvi.Items.Add (tvi2);
+				tvi.Header = trayItem.Name;
+				tvi.DataContext = trayItem;
+				foreach (var deliverableTypeItem in trayItem.Children) {
+					var childTvi = new TreeViewItem ();
+					childTvi.Header = deliverableTypeItem.Name;
+					childTvi.DataContext = deliverableTypeItem;
+					tvi.Items.Add (childTvi);
 				}
 				treeViewItems.Add (tvi); 
 			}
@@ -235,8 +235,8 @@ namespace Titanium_Blizzard.Sorting_Routing
 				foreach (TreeViewItem tvi in tvList) {
 					var trayItem = tvi.DataContext as AdvSchemaItem;
 					db.Execute ("UPDATE Tray SET Enabled = 1 WHERE Id = ?;", trayItem.TrayId.ToString ());
-					foreach (AdvSchemaItem ddti in trayItem.Children) {
-						db.Execute ("INSERT INTO TrayDeliverableType (Id, TrayId, DeliverableTypeId, Enabled, DateAdded) VALUES (?, ?, ?, ?, ?);", Guid.NewGuid (), trayItem.TrayId, ddti.DeliverableTypeId, 1, DateTime.Now);
+					foreach (AdvSchemaItem deliverableTypeItem in trayItem.Children) {
+						db.Execute ("INSERT INTO TrayDeliverableType (Id, TrayId, DeliverableTypeId, Enabled, DateAdded) VALUES (?, ?, ?, ?, ?);", Guid.NewGuid (), trayItem.TrayId, deliverableTypeItem.DeliverableTypeId, 1, DateTime.Now);
 					}
 				}
 			}
