@@ -47,8 +47,6 @@ namespace Titanium_Blizzard
 
         private void SendPrintHawk_Click(object sender, RoutedEventArgs e)
         {
-            string BriteCoreURL = myClientConfig.GetSettingValue("BriteCoreURL");
-            string BriteCoreAPIKey = myClientConfig.GetSettingValue("BriteCoreAPIKey");
             Printerator myPrinterator = new Printerator();
             myClientConfig.LogIt("Sending BriteCore Print Hawk email","info");
             if (myPrinterator.SendPrintHawkEmail())

@@ -55,7 +55,7 @@ namespace Titanium_Blizzard
 
         private void printerList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            string stuff = printerList.Items[printerList.SelectedIndex].ToString();
+            string selectedPrinterName = printerList.Items[printerList.SelectedIndex].ToString();
         }
 
         private void HandleEsc(object sender, KeyEventArgs e)
@@ -118,13 +118,13 @@ namespace Titanium_Blizzard
             try
             {
                 var newPrinter = savePrinter();
-                MessageBoxResult res = MessageBox.Show("Saved printer: " + newPrinter.Name);
+                MessageBox.Show("Saved printer: " + newPrinter.Name);
                 this.Close();
             }
             catch (ArgumentOutOfRangeException aoor)
             {
                 logger.Error(aoor + " Probably no printer selected?");
-                MessageBoxResult res = MessageBox.Show("There was an error just now. Did you forget to select a printer?");
+                MessageBox.Show("There was an error just now. Did you forget to select a printer?");
             }
         }
 
@@ -135,9 +135,8 @@ namespace Titanium_Blizzard
                 MessageBox.Show("Please select a printer to configure its trays.");
                 return;
             }
-            string printerName = printerList.Items[printerList.SelectedIndex].ToString();
             var newPrinter = savePrinter();
-            var sortingRoutingWindow = new Titanium_Blizzard.Sorting_Routing.SortingRouting(newPrinter);
+            var sortingRoutingWindow = new SortingRouting(newPrinter);
             sortingRoutingWindow.myPrinterator = myPrinterator;
             sortingRoutingWindow.ShowDialog();
         }

@@ -32,7 +32,6 @@ namespace Titanium_Blizzard
         public void CreateDB()
         {
             SQLiteConnection db = new SQLiteConnection(this.configFile);
-            Logger logger = LogManager.GetCurrentClassLogger();
 
             // create tables if they don't exist
             db.CreateTable<Setting>();
@@ -1077,7 +1076,7 @@ namespace Titanium_Blizzard
                         i++;
                     }
                 }
-                this.LogIt(string.Format("Deleted {0} files from {1}", i.ToString(), tempDirectory.ToString()));
+                this.LogIt(string.Format("Deleted {0} files from {1}", i.ToString(), tempDirectory));
             }
             catch(Exception e)
             {
@@ -1198,7 +1197,7 @@ namespace Titanium_Blizzard
         }
         private void SaveSendGridCredentials(string apiKey)
         {
-            Guid key = this.SaveSetting("SendGridApiKey", apiKey, true);
+            this.SaveSetting("SendGridApiKey", apiKey, true);
         }
 
         public string GetBriteCoreSetting(string section, string option)

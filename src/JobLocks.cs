@@ -19,7 +19,6 @@ namespace Titanium_Blizzard
                 }
                 else
                 {
-                    ClientConfig myClientConfig = new ClientConfig();
                     while (JobLocks.isLocked == true)
                     {
                         System.Threading.Thread.Sleep(1000);

@@ -264,7 +264,6 @@ namespace Titanium_Blizzard
 
         public void ProcessPrinting(PrintJob printJob, String fromDate, String toDate, Boolean reprint = false, List<Deliverable> existingDeliverables = null, Boolean onlyRetrieve = false, String policyNumber = null, Boolean includePrinted = false)
         {
-            String briteCoreURL = myClientConfig.GetSettingValue("BriteCoreURL");
             bool skipDownloading = Convert.ToBoolean(myClientConfig.GetSettingValue("SkipDownloading"));
             bool markAsPrinted = Convert.ToBoolean(myClientConfig.GetSettingValue("MarkAsPrinted"));
             int fileCount = 0;
@@ -472,7 +471,7 @@ namespace Titanium_Blizzard
             }
             else if (printer != null)
             {
-                String policyNumber = PolicyNumber.Text.ToString();
+                String policyNumber = PolicyNumber.Text;
                 String fromDate = FromDate.SelectedDate.Value.ToString("yyyy-MM-dd");
                 String toDate = ToDate.SelectedDate.Value.ToString("yyyy-MM-dd");
                 Boolean includePrinted = IncludePrinted.IsChecked.Value;
@@ -529,7 +528,7 @@ namespace Titanium_Blizzard
             }
             else if (printer != null)
             {
-                String policyNumber = PolicyNumber.Text.ToString();
+                String policyNumber = PolicyNumber.Text;
                 String fromDate = FromDate.SelectedDate.Value.ToString("yyyy-MM-dd");
                 String toDate = ToDate.SelectedDate.Value.ToString("yyyy-MM-dd");
                 Boolean includePrinted = IncludePrinted.IsChecked.Value;
@@ -572,7 +571,7 @@ namespace Titanium_Blizzard
                         deliverables.Add(deliverable);
                     }
                     
-                    String policyNumber = PolicyNumber.Text.ToString();
+                    String policyNumber = PolicyNumber.Text;
                     String fromDate = FromDate.SelectedDate.Value.ToString("yyyy-MM-dd");
                     String toDate = ToDate.SelectedDate.Value.ToString("yyyy-MM-dd");
                     PrintJob printJob = myClientConfig.SavePrintJob(true);

@@ -256,7 +256,6 @@ namespace Titanium_Blizzard
 
         public void SendPrintEmails(bool completed)
         {
-            string url = myClientConfig.GetSettingValue("BriteCoreURL");
             bool sendPrintHawk = Convert.ToBoolean(myClientConfig.GetSettingValue("SendPrintHawk"));
             bool sendPrintEmails = Convert.ToBoolean(myClientConfig.GetSettingValue("SendPrintEmails"));
             string sendPrintEmailsTo = myClientConfig.GetSettingValue("SendPrintEmailsTo");
@@ -301,7 +300,6 @@ namespace Titanium_Blizzard
 
         public void ProcessPrinting(bool onlyRetrieve = false)
         {
-            string url = myClientConfig.GetSettingValue("BriteCoreURL");
             bool skipDownloading = Convert.ToBoolean(myClientConfig.GetSettingValue("SkipDownloading"));
             bool markAsPrinted = Convert.ToBoolean(myClientConfig.GetSettingValue("MarkAsPrinted"));
 
@@ -357,8 +355,6 @@ namespace Titanium_Blizzard
 
         public GetDeliverablesReturn GetDeliverables(string fromDate, string toDate, bool includePrinted=false, string policyNumber = null)
         {
-            string url = myClientConfig.GetSettingValue("BriteCoreURL");
-            string briteCoreAPIKey = myClientConfig.GetSettingValue("BriteCoreAPIKey");
             bool useBatchPrinting = Convert.ToBoolean(myClientConfig.GetSettingValue("UseBatchPrinting"));
             bool includeClaims = Convert.ToBoolean(myClientConfig.GetSettingValue("includeClaimsInPrinting"));
 
@@ -513,7 +509,7 @@ namespace Titanium_Blizzard
             var response = (HttpWebResponse)request.GetResponse();
             using (var reader = new StreamReader(response.GetResponseStream()))
             {
-                var json = reader.ReadToEnd();
+                reader.ReadToEnd();
             }
 
             return list;
@@ -577,8 +573,7 @@ namespace Titanium_Blizzard
 
                 foreach (PaperSource source in settings.PaperSources)
                 {
-                    string trayType = source.SourceName;
-                    printerSources.Add(trayType);
+                    printerSources.Add(source.SourceName);
                 }
             }
         }
@@ -802,7 +797,7 @@ namespace Titanium_Blizzard
                 });
 
                 request.ResponseWriter = (responseStream) => responseStream.CopyTo(writer);
-                var response = client.DownloadData(request);
+                client.DownloadData(request);
             }
 
             if (new FileInfo(path).Length == 0)

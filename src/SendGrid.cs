@@ -177,8 +177,8 @@ namespace Titanium_Blizzard
                 }
                 else if (fileType == "Config")
                 {
-                    string backUpPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "titanium_blizzard.backup.db3").ToString();
-                    File.Copy(myClientConfig.configFile.ToString(), backUpPath, true);
+                    string backUpPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "titanium_blizzard.backup.db3");
+                    File.Copy(myClientConfig.configFile, backUpPath, true);
                     email.AddAttachment(backUpPath ?? "");
                 }
                 return (Send(email));
